@@ -13,11 +13,14 @@ namespace CommonLib
 
     public class GAInsights
     {
+        // Google Analytics server, the environment variable GA_SERVER overrides it
+        private static readonly string gaServer = Environment.GetEnvironmentVariable("GA_SERVER") ?? @"https://www.google-analytics.com";
+
         // Google Analytics
-        private static readonly string gaAddress = @"https://www.google-analytics.com/collect";
+        private static readonly string gaAddress = gaServer + "/collect";
 
         // Google Analytics Batch Mode
-        private static readonly string gaBatchAddress = @"https://www.google-analytics.com/batch";
+        private static readonly string gaBatchAddress = gaServer + "/batch";
 
         public enum HitType { PageView, ScreenView, Event, Transaction, Item, Social, Exception, Timing};
 
