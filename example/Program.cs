@@ -11,8 +11,7 @@ namespace Example
         /// Sends one event at once, then queues it and sends the queue
         /// </summary>
         /// <param name="args">trackingId category action [label] [value]</param>
-        /// <returns>1 when the category or the action is missing</returns>
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             GAInsights ga = GAInsights.GetGAInsights(args.ElementAtOrDefault(0) ?? "", "Example", "1.0");
 
@@ -21,7 +20,7 @@ namespace Example
             if (datapoints == null)
             {
                 Console.WriteLine("A category and an action are required: trackingId category action [label] [value]");
-                return 1;
+                Environment.Exit(1);
             }
 
             PrintResult(ga.SendDataPoint(datapoints));
@@ -29,7 +28,8 @@ namespace Example
             ga.PushEvent(datapoints);
             PrintResult(ga.SendPushedEvent());
 
-            return 0;
+            // Environment.Exit rather than a return from Main: after a return, Mono 6.8 sometimes aborts at shutdown in its thread pool's I/O thread
+            Environment.Exit(0);
         }
 
         private static void PrintResult(string message)
