@@ -18,6 +18,8 @@ namespace CommonLib.Tests
 
         private static readonly string hostName = Dns.GetHostEntry("LocalHost").HostName;
 
+        private static readonly string defaultClientId = Sha256(WindowsIdentity.GetCurrent().Name + hostName);
+
         /// <summary>
         /// Starts the Google Analytics stand-in on a free loopback port and points GA_SERVER at it, before GAInsights is used
         /// </summary>
@@ -54,7 +56,7 @@ namespace CommonLib.Tests
         public void GetGAInsightsGivesOneTrackerWithItsClientId()
         {
             Assert.Same(Tracker, GAInsights.GetGAInsights("UA-2-2", "Other", "2.0"));
-            Assert.Contains("&cid=" + Sha256(WindowsIdentity.GetCurrent().Name + hostName) + "&", Tracker.GetRawBodyData(Event())[0]);
+            Assert.Contains("&cid=" + defaultClientId + "&", Tracker.GetRawBodyData(Event())[0]);
             Assert.Contains("&cid=client&", NewTracker().GetRawBodyData(Event())[0]);
         }
 
@@ -82,8 +84,7 @@ namespace CommonLib.Tests
         public void GetRawBodyDataFormatsHit()
         {
             var datapoints = new Dictionary<string, string> { { "t", "event" }, { "ec", "Video" }, { "ea", "play" } };
-            string cid = Sha256(WindowsIdentity.GetCurrent().Name + hostName);
-            Assert.Equal(new[] { "v=1&tid=UA-1-1&cid=" + cid + "&an=Test&av=1.0&t=event&ec=Video&ea=play", null }, Tracker.GetRawBodyData(datapoints));
+            Assert.Equal(new[] { "v=1&tid=UA-1-1&cid=" + defaultClientId + "&an=Test&av=1.0&t=event&ec=Video&ea=play", null }, Tracker.GetRawBodyData(datapoints));
         }
 
         [Fact]
