@@ -502,9 +502,9 @@ namespace CommonLib
 
         public virtual string GetDeviceId()
         {
-            deviceName = sha256_hash(deviceName);
+            string deviceId = sha256_hash(deviceName);
 
-            return deviceName;
+            return deviceId;
         }
 
         private string sha256_hash(string value)

@@ -58,6 +58,8 @@ namespace CommonLib.Tests
             Assert.Same(Tracker, GAInsights.GetGAInsights("UA-2-2", "Other", "2.0"));
             Assert.Contains("&cid=" + defaultClientId + "&", Tracker.GetRawBodyData(Event())[0]);
             Assert.Contains("&cid=client&", NewTracker().GetRawBodyData(Event())[0]);
+            Assert.Equal(defaultClientId, Tracker.GetClientId());
+            Assert.Equal(Sha256(hostName), Tracker.GetDeviceId());
         }
 
         [Fact]
@@ -116,8 +118,7 @@ namespace CommonLib.Tests
             var datapoints = Event();
             datapoints["username"] = "alice";
             string body = NewTracker().GetRawBodyData(datapoints)[0];
-            // the device part is the device id, as GetDeviceId leaves it in deviceName
-            Assert.Contains("&cid=" + Sha256("alice" + Sha256(hostName)) + "&", body);
+            Assert.Contains("&cid=" + Sha256("alice" + hostName) + "&", body);
             Assert.DoesNotContain("username", body);
         }
 
