@@ -482,9 +482,7 @@ namespace CommonLib
         /// </summary>
         public virtual string GetClientId()
         {
-            string myClientId = string.Empty;
-
-            myClientId = WindowsIdentity.GetCurrent().Name + deviceName;
+            string myClientId = WindowsIdentity.GetCurrent().Name + deviceName;
 
             myClientId = sha256_hash(myClientId);
 
@@ -502,9 +500,7 @@ namespace CommonLib
 
         public virtual string GetDeviceId()
         {
-            string deviceId = sha256_hash(deviceName);
-
-            return deviceId;
+            return sha256_hash(deviceName);
         }
 
         private string sha256_hash(string value)
